@@ -50,12 +50,11 @@ namespace VeldeRo.Launcher
             try
             {
                 // The FontFamily constructor throws ArgumentException for a family that is not
-                // installed, and that moves the loop on to the next name.
-                using (FontFamily family = new FontFamily(familyName))
-                {
-                    FontStyle style = SelectAvailableStyle(family, preferredStyle);
-                    return new Font(family, size, style, GraphicsUnit.Point);
-                }
+                // installed, and that moves the loop on to the next name. The family is not
+                // disposed: under Mono the Font keeps this very object and breaks with it.
+                FontFamily family = new FontFamily(familyName);
+                FontStyle style = SelectAvailableStyle(family, preferredStyle);
+                return new Font(family, size, style, GraphicsUnit.Point);
             }
             catch (ArgumentException)
             {
