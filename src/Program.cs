@@ -8,8 +8,7 @@ namespace VeldeRo.Launcher
         /// <summary>
         /// Opens the settings dialog for the install directory given as the first argument, else
         /// for the launcher's own directory. ShowDialog, not Application.Run: Save and Cancel close
-        /// the window by setting DialogResult, and that closes only a modal dialog. A form whose
-        /// settings could not be read has already closed and disposed itself, so it is not shown.
+        /// the window by setting DialogResult, and that closes only a modal dialog.
         /// </summary>
         [STAThread]
         private static void Main(string[] args)
@@ -17,10 +16,7 @@ namespace VeldeRo.Launcher
             Application.EnableVisualStyles();
             using (SettingsForm form = new SettingsForm(args.Length > 0 ? args[0] : Application.StartupPath))
             {
-                if (!form.IsDisposed)
-                {
-                    form.ShowDialog();
-                }
+                form.ShowDialog();
             }
         }
     }

@@ -214,8 +214,9 @@ namespace VeldeRo.Launcher
 
         /// <summary>
         /// A stored value outside an input's range (width 640–7680, height 480–4320, volume 0–30)
-        /// makes the Value setter throw. The error is shown and the dialog closes instead of
-        /// opening with partial data.
+        /// makes the Value setter throw. The error is shown, and the dialog closes as it loads instead
+        /// of opening with partial data; closing in the constructor would dispose the form before the
+        /// caller's ShowDialog.
         /// </summary>
         private void LoadSettings()
         {
@@ -240,7 +241,7 @@ namespace VeldeRo.Launcher
             catch (Exception ex)
             {
                 MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Close();
+                Load += delegate { Close(); };
             }
             finally
             {
@@ -323,8 +324,8 @@ namespace VeldeRo.Launcher
             ResolutionOption selected = _resolutionBox.SelectedItem as ResolutionOption;
             if (selected != null)
             {
-                _widthInput.Value = selected.Width;
-                _heightInput.Value = selected.Height;
+                _widthInput.Value = Math.Min(_widthInput.Maximum, selected.Width);
+                _heightInput.Value = Math.Min(_heightInput.Maximum, selected.Height);
             }
         }
 
@@ -337,9 +338,9 @@ namespace VeldeRo.Launcher
             Rectangle desktop = Screen.PrimaryScreen.Bounds;
             _widthInput.Value = Math.Min(_widthInput.Maximum, desktop.Width);
             _heightInput.Value = Math.Min(_heightInput.Maximum, desktop.Height);
-            // Rebuilding with the desktop size puts it in the list as "текущее" and selects it.
+            // Rebuilding with the capped size puts it in the list as "текущее" and selects it.
             // Since _loading is false, ResolutionChanged runs.
-            BuildResolutionList(desktop.Width, desktop.Height);
+            BuildResolutionList((int)_widthInput.Value, (int)_heightInput.Value);
         }
 
         /// <summary>

@@ -10,7 +10,8 @@ namespace VeldeRo.Launcher.Tests
 {
     /// <summary>
     /// Drives the real dialog on a temporary install directory through its controls. The form is
-    /// shown modeless so that button clicks run; none of these paths reaches its MessageBox.
+    /// shown modeless so that button clicks run. Only the unreadable-settings test reaches its
+    /// MessageBox, and a timer closes the box so that the test does not block.
     /// </summary>
     public sealed class SettingsFormTests : IDisposable
     {
@@ -67,6 +68,33 @@ namespace VeldeRo.Launcher.Tests
             }
 
             Assert.False(File.Exists(SettingsPath));
+        }
+
+        [Fact]
+        public void AStoredValueOutOfRangeIsReportedAndTheDialogClosesWhenShown()
+        {
+            File.WriteAllText(SettingsPath, "Width=100\n");
+            bool reported = false;
+            using (Timer dismiss = new Timer { Interval = 200 })
+            {
+                dismiss.Tick += delegate
+                {
+                    Form message = Application.OpenForms.Cast<Form>().FirstOrDefault(form => !(form is SettingsForm));
+                    if (message != null)
+                    {
+                        reported = true;
+                        message.Close();
+                    }
+                };
+                dismiss.Start();
+                using (SettingsForm form = new SettingsForm(_directory))
+                {
+                    Assert.Equal(DialogResult.Cancel, form.ShowDialog());
+                }
+            }
+
+            Assert.True(reported);
+            Assert.Equal("Width=100\n", File.ReadAllText(SettingsPath));
         }
 
         [Fact]
