@@ -32,8 +32,7 @@ namespace VeldeRo.Launcher {
 
         private static Uri WithHost(Uri uri, string host) {
             // Port -1 selects the default port for the scheme.
-            UriBuilder b = new UriBuilder(uri) { Host = host, Port = -1 };
-            return b.Uri;
+            return new UriBuilder(uri) { Host = host, Port = -1 }.Uri;
         }
 
         private static bool IsContentUrl(string value) {
